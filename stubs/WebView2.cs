@@ -1,7 +1,5 @@
 // Stand-in for the Edge WebView2 runtime, which runs only on Windows: it runs no JavaScript and
-// shows a page as its text. What the page would do comes from standard input, one action a line:
-// "navigate URL", "window URL", "message JSON", "permission", "download". Scripts the host runs
-// are printed on standard output.
+// shows a page as its text. The page's actions come from standard input, through Input.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,18 +12,16 @@ using Microsoft.Web.WebView2.Core;
 
 namespace Microsoft.Web.WebView2.Core
 {
-    public enum CoreWebView2HostResourceAccessKind { Deny, Allow, DenyCors }
+    public enum CoreWebView2HostResourceAccessKind { DenyCors }
 
-    public enum CoreWebView2PermissionState { Default, Allow, Deny }
+    public enum CoreWebView2PermissionState { Default, Deny }
 
-    public class CoreWebView2EnvironmentOptions
-    {
-    }
+    public class CoreWebView2EnvironmentOptions { }
 
     public class CoreWebView2PrintSettings
     {
         public bool ShouldPrintBackgrounds { get; set; }
-        public bool ShouldPrintHeaderAndFooter { get; set; } = true;
+        public bool ShouldPrintHeaderAndFooter { get; set; }
     }
 
     public class CoreWebView2Environment
@@ -52,38 +48,38 @@ namespace Microsoft.Web.WebView2.Core
         public bool IsGeneralAutofillEnabled { get; set; } = true;
     }
 
-    public class CoreWebView2NavigationStartingEventArgs : EventArgs
+    public class CoreWebView2NavigationStartingEventArgs
     {
-        public string Uri { get; internal set; }
+        public string Uri { get; set; }
         public bool Cancel { get; set; }
     }
 
-    public class CoreWebView2NewWindowRequestedEventArgs : EventArgs
+    public class CoreWebView2NewWindowRequestedEventArgs
     {
-        public string Uri { get; internal set; }
+        public string Uri { get; set; }
         public bool Handled { get; set; }
     }
 
-    public class CoreWebView2PermissionRequestedEventArgs : EventArgs
+    public class CoreWebView2PermissionRequestedEventArgs
     {
         public CoreWebView2PermissionState State { get; set; }
     }
 
-    public class CoreWebView2DownloadStartingEventArgs : EventArgs
+    public class CoreWebView2DownloadStartingEventArgs
     {
         public bool Cancel { get; set; }
     }
 
-    public class CoreWebView2WebMessageReceivedEventArgs : EventArgs
+    public class CoreWebView2WebMessageReceivedEventArgs
     {
-        public string Source { get; internal set; }
-        public string WebMessageAsJson { get; internal set; }
+        public string Source { get; set; }
+        public string WebMessageAsJson { get; set; }
     }
 
     public class CoreWebView2
     {
         readonly Control view;
-        readonly Dictionary<string, string> folders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        readonly Dictionary<string, string> folders = new Dictionary<string, string>();
         string source = "about:blank";
 
         internal CoreWebView2(Control view, CoreWebView2Environment environment)
@@ -105,58 +101,35 @@ namespace Microsoft.Web.WebView2.Core
             folders[hostName] = folderPath;
         }
 
-        public CoreWebView2NavigationStartingEventArgs Navigate(string uri)
+        // Unless cancelled, shows the mapped file's text, tags and scripts left out.
+        public void Navigate(string uri)
         {
             var args = new CoreWebView2NavigationStartingEventArgs { Uri = uri };
             NavigationStarting?.Invoke(this, args);
-            if (args.Cancel) return args;
+            if (args.Cancel) return;
             source = uri;
-            var url = new Uri(uri);
+            Uri url = new Uri(uri);
             string folder, file = folders.TryGetValue(url.Host, out folder) ? Path.Combine(folder, url.AbsolutePath.TrimStart('/')) : "";
             string html = File.Exists(file) ? File.ReadAllText(file) : "";
             view.Text = Regex.Replace(Regex.Replace(html, @"(?s)<script.*?</script>|<[^>]*>", ""), @"\s*\n\s*", "\n").Trim();
-            return args;
         }
 
-        public CoreWebView2NewWindowRequestedEventArgs RequestNewWindow(string uri)
+        // "navigate URL", "window URL", "message JSON", "permission" or "download"; answers that
+        // nothing else shows are printed.
+        public void Input(string line)
         {
-            var args = new CoreWebView2NewWindowRequestedEventArgs { Uri = uri };
-            NewWindowRequested?.Invoke(this, args);
-            return args;
-        }
-
-        public void PostMessageFromPage(string json)
-        {
-            WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs { Source = source, WebMessageAsJson = json });
-        }
-
-        public CoreWebView2PermissionRequestedEventArgs RequestPermission()
-        {
-            var args = new CoreWebView2PermissionRequestedEventArgs();
-            PermissionRequested?.Invoke(this, args);
-            Console.WriteLine("permission: " + args.State);
-            return args;
-        }
-
-        public CoreWebView2DownloadStartingEventArgs StartDownload()
-        {
-            var args = new CoreWebView2DownloadStartingEventArgs();
-            DownloadStarting?.Invoke(this, args);
-            Console.WriteLine("download cancelled: " + args.Cancel);
-            return args;
-        }
-
-        internal void Input(string line)
-        {
-            string[] parts = line.Trim().Split(new[] { ' ' }, 2);
-            string rest = parts.Length > 1 ? parts[1] : "";
-            switch (parts[0])
+            string[] words = (line.Trim() + " ").Split(new[] { ' ' }, 2);
+            string rest = words[1].Trim();
+            var window = new CoreWebView2NewWindowRequestedEventArgs { Uri = rest };
+            var permission = new CoreWebView2PermissionRequestedEventArgs();
+            var download = new CoreWebView2DownloadStartingEventArgs();
+            switch (words[0])
             {
                 case "navigate": Navigate(rest); break;
-                case "window": RequestNewWindow(rest); break;
-                case "message": PostMessageFromPage(rest); break;
-                case "permission": RequestPermission(); break;
-                case "download": StartDownload(); break;
+                case "message": WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs { Source = source, WebMessageAsJson = rest }); break;
+                case "window": NewWindowRequested?.Invoke(this, window); Console.WriteLine("window handled: " + window.Handled); break;
+                case "permission": PermissionRequested?.Invoke(this, permission); Console.WriteLine("permission: " + permission.State); break;
+                case "download": DownloadStarting?.Invoke(this, download); Console.WriteLine("download cancelled: " + download.Cancel); break;
             }
         }
 
@@ -166,12 +139,12 @@ namespace Microsoft.Web.WebView2.Core
             return Task.FromResult("null");
         }
 
-        // A one-page PDF holding the page's text in a standard font; other characters become "?".
+        // One page of the shown text in Helvetica; characters outside ASCII become "?".
         public Task<bool> PrintToPdfAsync(string resultFilePath, CoreWebView2PrintSettings printSettings)
         {
-            var text = new StringBuilder("BT /F1 11 Tf 14 TL 40 800 Td");
+            string text = "BT /F1 11 Tf 14 TL 40 800 Td";
             foreach (string line in view.Text.Split('\n'))
-                text.Append(" (" + Regex.Replace(Regex.Replace(line, @"[^ -~]", "?"), @"[\\()]", @"\$0") + ") Tj T*");
+                text += " (" + Regex.Replace(Regex.Replace(line, @"[^ -~]", "?"), @"[\\()]", @"\$0") + ") Tj T*";
             string[] objects =
             {
                 "<</Type/Catalog/Pages 2 0 R>>",
@@ -181,10 +154,10 @@ namespace Microsoft.Web.WebView2.Core
                 "<</Length " + (text.Length + 3) + ">>stream\n" + text + " ET\nendstream"
             };
             var pdf = new StringBuilder("%PDF-1.4\n");
-            var xref = new StringBuilder("xref\n0 6\n0000000000 65535 f \n");
+            string xref = "xref\n0 6\n0000000000 65535 f \n";
             for (int i = 0; i < objects.Length; i++)
             {
-                xref.Append(pdf.Length.ToString("D10") + " 00000 n \n");
+                xref += pdf.Length.ToString("D10") + " 00000 n \n";
                 pdf.Append(i + 1 + " 0 obj\n" + objects[i] + "\nendobj\n");
             }
             pdf.Append(xref + "trailer\n<</Size 6/Root 1 0 R>>\nstartxref\n" + pdf.Length + "\n%%EOF\n");
@@ -203,7 +176,6 @@ namespace Microsoft.Web.WebView2.Core
 
 namespace Microsoft.Web.WebView2.WinForms
 {
-    // Shows the loaded page's text, so one look at the window tells which page loaded.
     public class WebView2 : Label
     {
         public CoreWebView2 CoreWebView2 { get; private set; }
@@ -220,8 +192,7 @@ namespace Microsoft.Web.WebView2.WinForms
             new Thread(() =>
             {
                 string line;
-                while ((line = Console.ReadLine()) != null)
-                    BeginInvoke((Action<string>)CoreWebView2.Input, line);
+                while ((line = Console.ReadLine()) != null) BeginInvoke((Action<string>)CoreWebView2.Input, line);
             }) { IsBackground = true }.Start();
             return Task.CompletedTask;
         }
